@@ -28,6 +28,7 @@ public partial class HistoryWindow : Window
     private readonly Settings _settings;
     private readonly DispatcherTimer _undoTimer = new() { Interval = TimeSpan.FromSeconds(5) };
     private readonly DispatcherTimer _flashTimer = new() { Interval = TimeSpan.FromSeconds(3) };
+    private readonly DispatcherTimer _openTimer = new() { Interval = TimeSpan.FromMilliseconds(System.Windows.Forms.SystemInformation.DoubleClickTime) };
     private readonly List<Cell> _cells = [];
     private HistoryTrash? _trash;
     private Cell? _selected;
@@ -50,6 +51,7 @@ public partial class HistoryWindow : Window
         this.Scroller.ScrollChanged += (_, _) => this.LoadVisibleThumbnails();
         this._undoTimer.Tick += (_, _) => this.ForgetTheClear();
         this._flashTimer.Tick += (_, _) => { this._flashTimer.Stop(); this.UpdateStatus(); };
+        this._openTimer.Tick += (_, _) => { this._openTimer.Stop(); this.OpenInEditor((HistoryEntry)this._openTimer.Tag); };
     }
 
     public void ShowHistory()
@@ -157,15 +159,18 @@ public partial class HistoryWindow : Window
         root.MouseLeftButtonDown += (_, e) =>
         {
             this.Select(cell);
-            // The first press of a double-click has already opened the editor and hidden the
-            // window, so the second press copies from a window that is hidden by then.
+            // The editor opens only once the double-click time has passed without a second press,
+            // so a double-click copies while the window is still shown.
             if (e.ClickCount >= 2)
             {
+                this._openTimer.Stop();
                 this.CopyToClipboard(cell.Entry);
             }
             else
             {
-                this.OpenInEditor(cell.Entry);
+                this._openTimer.Stop();
+                this._openTimer.Tag = cell.Entry;
+                this._openTimer.Start();
             }
         };
         // Marked handled so the press selects the cell and goes no further, and the context menu

@@ -65,7 +65,9 @@ public sealed class HudWindow : Window
         this._shown = seconds;
         this._text.FontSize = 44;
         this._text.Text = seconds.ToString();
-        this.Place(96, 96, null);
+        // 96 units square, in pixels for Place, so the 44-unit digit fits on scaled screens too.
+        var side = (int)Math.Ceiling(96 * this.Dpi());
+        this.Place(side, side, null);
         this.Show();
         this._timer.Start();
     }
@@ -119,13 +121,14 @@ public sealed class HudWindow : Window
         this._text.Text = message;
         this._text.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
         // The text measures in device-independent units, but Place works in pixels; e.g. 200 units
-        // at 150% becomes 300 px, plus 28 for the padding.
+        // at 150% becomes 300 px, plus 28 for the padding, and the 44-unit height becomes 66 px.
         var width = (int)Math.Ceiling(this._text.DesiredSize.Width * this.Dpi()) + 28;
-        var height = 44;
+        var height = (int)Math.Ceiling(44 * this.Dpi());
         // If every corner overlaps the region, the notice is not shown at all, rather than shown
-        // over it.
+        // over it; a notice already up is taken down.
         if (!this.Place(width, height, avoid))
         {
+            this.HideMessage();
             return;
         }
         this.Show();

@@ -74,10 +74,10 @@ public abstract class Annotation
     protected static Rect Shrink(Rect r, double by)
     {
         // Never below 1, so a box smaller than twice the inset still gives a positive target. The
-        // inset corner can then sit past the box's own right or bottom edge.
+        // target stays centred in the box, so a flat line's Bounds map it back onto itself.
         var w = Math.Max(1, r.Width - by * 2);
         var h = Math.Max(1, r.Height - by * 2);
-        return new Rect(r.X + by, r.Y + by, w, h);
+        return new Rect(r.X + (r.Width - w) / 2, r.Y + (r.Height - h) / 2, w, h);
     }
 }
 
