@@ -161,14 +161,13 @@ public partial class HistoryWindow : Window
             this.Select(cell);
             // The editor opens only once the double-click time has passed without a second press,
             // so a double-click copies while the window is still shown.
+            this._openTimer.Stop();
             if (e.ClickCount >= 2)
             {
-                this._openTimer.Stop();
                 this.CopyToClipboard(cell.Entry);
             }
             else
             {
-                this._openTimer.Stop();
                 this._openTimer.Tag = cell.Entry;
                 this._openTimer.Start();
             }

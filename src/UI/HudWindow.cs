@@ -122,8 +122,9 @@ public sealed class HudWindow : Window
         this._text.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
         // The text measures in device-independent units, but Place works in pixels; e.g. 200 units
         // at 150% becomes 300 px, plus 28 for the padding, and the 44-unit height becomes 66 px.
-        var width = (int)Math.Ceiling(this._text.DesiredSize.Width * this.Dpi()) + 28;
-        var height = (int)Math.Ceiling(44 * this.Dpi());
+        var scale = this.Dpi();
+        var width = (int)Math.Ceiling(this._text.DesiredSize.Width * scale) + 28;
+        var height = (int)Math.Ceiling(44 * scale);
         // If every corner overlaps the region, the notice is not shown at all, rather than shown
         // over it; a notice already up is taken down.
         if (!this.Place(width, height, avoid))
