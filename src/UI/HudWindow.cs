@@ -44,13 +44,12 @@ public sealed class HudWindow : Window
             HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        var api = new Border
+        this.Content = new Border
         {
             Background = new SolidColorBrush(Color.FromArgb(0xB0, 0, 0, 0)),
             CornerRadius = new CornerRadius(12),
             Child = this._text,
         };
-        this.Content = api;
         this._timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(50) };
         this._timer.Tick += (_, _) => this.Tick();
     }
