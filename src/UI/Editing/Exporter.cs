@@ -87,13 +87,13 @@ public static class Exporter
                 // Never zero, because the clamped region is non-empty and each tile is at least 1
                 // by 1.
                 int n = W * H;
-                byte r0 = (byte)(sb / n), g0 = (byte)(sg / n), b0 = (byte)(sr / n);
+                byte b0 = (byte)(sb / n), g0 = (byte)(sg / n), r0 = (byte)(sr / n);
                 for (int j = 0; j < H; j++)
                 {
                     byte* p = buf + (by + j) * stride + bx * 4;
                     for (int i = 0; i < W; i++)
                     {
-                        p[0] = r0; p[1] = g0; p[2] = b0; p[3] = 255;
+                        p[0] = b0; p[1] = g0; p[2] = r0; p[3] = 255;
                         p += 4;
                     }
                 }
