@@ -378,7 +378,7 @@ public sealed class TextAnnotation : Annotation
     {
         get
         {
-            var element = (UIElement)(Border)Element;
+            var element = Element;
             // Measuring with unbounded size gives the natural text size before the element has
             // ever been laid out. Empty text falls back to a FontSize square.
             element.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
