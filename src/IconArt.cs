@@ -52,9 +52,9 @@ public static class IconArt
         // Small sizes get a minimum stroke width and wider arc gaps so the
         // ring and the letter stay readable.
         bool tiny = size <= 20;
-        float ringPx = size >= 32 ? 6f * unit
+        float ringPx = size >= 32 ? RingStroke * unit
             : size >= 24 ? 7f * unit
-            : Math.Max(2f, 6f * unit);
+            : Math.Max(2f, RingStroke * unit);
 
         float letterPx = tiny ? Math.Max(2f, MStroke * unit) : MStroke * unit;
 
